@@ -132,7 +132,7 @@ namespace FTPAppServer
             catch
             {
                 MessageBox.Show(this ,"仮想ドライブ(Z:など?)からの実行はできません。\nC:などのローカルドライブへ「web_tool.xml」と共にコピーして、そこで実行ください。");
-                Application.Exit();
+                Application.ExitThread();
             }
 		}
 		

@@ -36,7 +36,7 @@ namespace network{
 			workingDirectory = sTmp.Replace("\\","/");
 			//---
 			//「Z:/tool/web/WebTool/WebToolFtp/bin/Debug」、のうち、頭2けた分だけ削る
-			workingDirectory = workingDirectory.Substring(2);
+			workingDirectory = workingDirectory.Substring(workingDirectory.IndexOf("/"));
 		}
 		
 		
@@ -53,7 +53,7 @@ namespace network{
 			recBuffer = new StringBuilder();
 			string logString = rbString.StartsWith("PASS ") ? "PASS ****\r\n" : rbString;
 			Console.Write(logString);
-            FrmFTPServer.frm.MessageAppend(logString);
+            FrmFTPServer.frm.BeginInvoke(new Action<string>(FrmFTPServer.frm.MessageAppend), logString);
 			
 			if (rbString.StartsWith ("QUIT")){
 				Send("221\n");
@@ -79,7 +79,7 @@ namespace network{
 				if (rbString.StartsWith("PWD") || rbString.StartsWith("XPWD")){
 					string sTmp = Application.StartupPath;
 					sTmp = sTmp.Replace("\\","/");
-					sTmp = sTmp.Substring(2);
+					sTmp = sTmp.Substring(sTmp.IndexOf("/"));
 					int startupPathLen = sTmp.Length;
 					String dir = "/"+workingDirectory.Substring(startupPathLen);
 					Send("257 \""+dir+"\" is current directory.\n");
@@ -92,11 +92,11 @@ namespace network{
 						sTmp = sTmp.Replace("\\","/");
 						//---
 						//「Z:/tool/web/WebTool/WebToolFtp/bin/Debug」、のうち、頭2けた分だけを削る
-						sTmp = sTmp.Substring(2);
+						sTmp = sTmp.Substring(sTmp.IndexOf("/"));
 					}else if(dir.StartsWith("/")){
 						sTmp = Application.StartupPath;
 						sTmp = sTmp.Replace("\\","/");
-						sTmp = sTmp.Substring(2);
+						sTmp = sTmp.Substring(sTmp.IndexOf("/"));
 						sTmp = sTmp + dir;
 					}else{
 						sTmp = workingDirectory+"/"+dir;
@@ -290,7 +290,7 @@ namespace network{
 						Send("550 "+file+": The system cannot find the file specified.\n");
 					}
 				}else if (rbString.Length >=3){
-					Send("550 "+rbString+": The system not support.\n");
+					Send("550 "+rbString.TrimEnd("\r\n".ToCharArray())+": The system not support.\n");
 				}
 			}
 		}

@@ -54,7 +54,8 @@ namespace network{
 
 		public void acceptCallbackN(IAsyncResult ar){
 			TcpServer serverTmp = (TcpServer) ar.AsyncState;
-			Socket handler = serverTmp.listener.EndAccept(ar);	
+			Socket handler;
+			try{handler = serverTmp.listener.EndAccept(ar);}catch(ObjectDisposedException){return;}
 			
 			IPEndPoint remoteIpEndPoint = (IPEndPoint) handler.RemoteEndPoint;//source
 			string remoteIP = remoteIpEndPoint.ToString();
