@@ -34,6 +34,7 @@ public class FtpTests{
 			Assert.False(WebTool.FrmXml.xml_読み取り成功);
 			box.Invoke(new MethodInvoker(box.Close));
 			Assert.True(t.Join(10000));
+			FrmFTPServer.frm.Dispose();	//プログラムならここで終わる。Monoでは開いたフォームに残るので片付ける
 			Assert.Throws<SocketException>(() => new TcpClient().Connect(App.Ep));
 		}finally{
 			File.Move(xml + ".bak", xml);
