@@ -69,12 +69,17 @@ class App : IDisposable{
 		return this;
 	}
 
+	//このマシンのportを指すPORTコマンド
+	public static string Port(int port){
+		return "PORT " + string.Join(",", Ep.Address.GetAddressBytes()) + "," + port / 256 + "," + port % 256;
+	}
+
 	//PORTでデータ接続を受け、uploadを送るか、届いたものを返す
 	public byte[] Data(string cmd, byte[] upload = null){
 		TcpListener l = new TcpListener(Ep.Address, 0);
 		l.Start();
 		int port = ((IPEndPoint)l.LocalEndpoint).Port;
-		Ok("200", "PORT " + string.Join(",", Ep.Address.GetAddressBytes()) + "," + port / 256 + "," + port % 256);
+		Ok("200", Port(port));
 		Ok("150", cmd);
 		MemoryStream ms = new MemoryStream();
 		using (TcpClient c = l.AcceptTcpClient()){

@@ -68,7 +68,7 @@ public class FileTests : IDisposable{
 	public void 転送設定(){
 		Assert.Equal("200 Type set to A.", a.Cmd("TYPE A"));
 		Assert.Equal("200 Type set to I.", a.Cmd("TYPE I"));
-		Assert.Equal("200 PORT command successful.", a.Cmd("PORT " + string.Join(",", App.Ep.Address.GetAddressBytes()) + ",4,1"));
+		Assert.Equal("200 PORT command successful.", a.Cmd(App.Port(1025)));
 	}
 
 	[Fact]
