@@ -74,8 +74,8 @@ class App : IDisposable{
 		return "PORT " + string.Join(",", Ep.Address.GetAddressBytes()) + "," + port / 256 + "," + port % 256;
 	}
 
-	//PORTでデータ接続を受け、uploadを送るか、届いたものを返す
-	public byte[] Data(string cmd, byte[] upload = null){
+	//PORTでデータ接続を受け、uploadを送る（1バイト目のあとpauseミリ秒待つ）か、届いたものを返す
+	public byte[] Data(string cmd, byte[] upload = null, int pause = 0){
 		TcpListener l = new TcpListener(Ep.Address, 0);
 		l.Start();
 		int port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -83,8 +83,11 @@ class App : IDisposable{
 		Ok("150", cmd);
 		MemoryStream ms = new MemoryStream();
 		using (TcpClient c = l.AcceptTcpClient()){
-			if (upload != null) c.GetStream().Write(upload, 0, upload.Length);
-			else c.GetStream().CopyTo(ms);
+			if (upload != null){
+				c.GetStream().Write(upload, 0, 1);
+				Thread.Sleep(pause);
+				c.GetStream().Write(upload, 1, upload.Length - 1);
+			}else c.GetStream().CopyTo(ms);
 		}
 		l.Stop();
 		Assert.StartsWith("226", Line());

@@ -19,9 +19,15 @@ public class FileTests : IDisposable{
 		return Path.Combine(dir, name);
 	}
 
+	//FTPルートの外（一つ上）のファイル。テストのフォルダからは「../../」
+	string Out(){
+		return Path.Combine(Path.GetDirectoryName(App.Root), Path.GetFileName(dir) + ".txt");
+	}
+
 	public void Dispose(){
 		a.Dispose();
 		Directory.Delete(dir, true);
+		File.Delete(Out());
 	}
 
 	[Fact]
@@ -33,6 +39,7 @@ public class FileTests : IDisposable{
 		a.Ok("550", "CWD none");
 		a.Ok("250", "CWD /");
 		Assert.Equal("257 \"/\" is current directory.", a.Cmd("PWD"));
+		a.Ok("550", "CWD ..");	//ルートより上へは出ない
 		a.Ok("250", "CWD /" + Path.GetFileName(dir) + "/sub");
 	}
 
@@ -44,6 +51,8 @@ public class FileTests : IDisposable{
 		a.Ok("250", "RMD sub");
 		Assert.False(Directory.Exists(sub));
 		a.Ok("550", "RMD sub");
+		a.Ok("250", "MKD /" + Path.GetFileName(dir) + "/abs");	//「/」からはFTPルートから
+		Assert.True(Directory.Exists(In("abs")));
 	}
 
 	[Fact]
@@ -53,6 +62,9 @@ public class FileTests : IDisposable{
 		Assert.False(File.Exists(In("f.txt")));
 		Directory.CreateDirectory(In("sub"));
 		a.Ok("550", "DELE sub");
+		File.WriteAllText(In("g.txt"), "x");
+		a.Ok("250", "DELE /" + Path.GetFileName(dir) + "/g.txt");	//「/」からはFTPルートから
+		Assert.False(File.Exists(In("g.txt")));
 	}
 
 	[Fact]
@@ -62,6 +74,8 @@ public class FileTests : IDisposable{
 		a.Ok("250", "RNTO b.txt");
 		Assert.True(File.Exists(In("b.txt")) && !File.Exists(In("a.txt")));
 		a.Ok("550", "RNFR a.txt");
+		File.WriteAllText(Out(), "x");
+		a.Ok("550", "RNFR ../../" + Path.GetFileName(Out()));	//ルートの外
 	}
 
 	[Fact]
@@ -69,6 +83,7 @@ public class FileTests : IDisposable{
 		Assert.Equal("200 Type set to A.", a.Cmd("TYPE A"));
 		Assert.Equal("200 Type set to I.", a.Cmd("TYPE I"));
 		Assert.Equal("200 PORT command successful.", a.Cmd(App.Port(1025)));
+		a.Ok("500", "PORT 127,0,0,2,4,1");	//クライアントと違うアドレス
 	}
 
 	[Fact]
@@ -89,11 +104,13 @@ public class FileTests : IDisposable{
 	[Fact]
 	public void アップロード(){
 		a.Ok("200", "TYPE A");
-		a.Data("STOR a.txt", text);
+		a.Data("STOR a.txt", text, 300);	//「日」の2バイトが別々に届く
 		Assert.Equal(text, File.ReadAllBytes(In("a.txt")));
 		a.Ok("200", "TYPE I");
-		a.Data("STOR b.dat", binary);
+		a.Data("STOR b.dat", binary, 11000);	//10秒を超えるアップロード
 		Assert.Equal(binary, File.ReadAllBytes(In("b.dat")));
+		a.Ok("550", "STOR ../../" + Path.GetFileName(Out()));	//ルートの外
+		Assert.False(File.Exists(Out()));
 	}
 
 	[Fact]
@@ -105,5 +122,7 @@ public class FileTests : IDisposable{
 		a.Ok("200", "TYPE I");
 		Assert.Equal(binary, a.Data("RETR b.dat"));
 		a.Ok("550", "RETR none.dat");
+		File.WriteAllText(Out(), "x");
+		a.Ok("550", "RETR ../../" + Path.GetFileName(Out()));	//ルートの外
 	}
 }

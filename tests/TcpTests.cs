@@ -54,5 +54,11 @@ public class TcpTests{
 		Assert.True(server.listenThread.Join(10000));
 		while (server.clientArray.Count > 0) Thread.Sleep(10);	//Closeの終わりでClearされる
 		Assert.Throws<SocketException>(() => Client(port));
+		//だれも来ないうちに閉じる
+		server = new FtpServer();
+		server.StartListening(0, 0);
+		server.Close();
+		Assert.True(server.listenThread.Join(10000));
+		Thread.Sleep(500);	//受け付けのコールバックが終わるまで
 	}
 }

@@ -23,6 +23,7 @@ namespace network{
 
 	public class FtpServerConnect:TcpConnect{
 		string workingDirectory;
+		string rootDirectory;
 		FtpDataConnect dataConnect;
 		string dataConnectIP ;
 		int dataConnetPort;
@@ -37,6 +38,7 @@ namespace network{
 			//---
 			//「Z:/tool/web/WebTool/WebToolFtp/bin/Debug」、のうち、頭2けた分だけ削る
 			workingDirectory = workingDirectory.Substring(workingDirectory.IndexOf("/"));
+			rootDirectory = workingDirectory;
 		}
 		
 		
@@ -46,6 +48,13 @@ namespace network{
 			}else{
 				return false;
 			}
+		}
+
+		//ルート（プログラムのフォルダ）の中のパスか。「..」で外へ出ていればfalse
+		private bool inRoot(string path){
+			string root = Path.GetFullPath(rootDirectory).TrimEnd(Path.DirectorySeparatorChar);
+			path = Path.GetFullPath(path);
+			return path == root || path.StartsWith(root + Path.DirectorySeparatorChar);
 		}
 		
 		public override void Receive(){
@@ -102,7 +111,7 @@ namespace network{
 						sTmp = workingDirectory+"/"+dir;
 					}
 
-					if (Directory.Exists(sTmp)){
+					if (Directory.Exists(sTmp) && inRoot(sTmp)){
 						Send("250 CMD command successful.\n");
 						workingDirectory = sTmp;
 					}else{
@@ -114,8 +123,11 @@ namespace network{
 					string sTmp = dir;
 					if (!dir.StartsWith("/")){
 						dir = workingDirectory +"/"+dir;
+					}else{
+						dir = rootDirectory +dir;
 					}
 					try{
+						if (!inRoot(dir)) throw new UnauthorizedAccessException();
 						Directory.CreateDirectory(dir);
 						Send("250 MKD command successful.\n");
 					}catch(Exception){
@@ -127,8 +139,11 @@ namespace network{
 					string sTmp = dir;
 					if (!dir.StartsWith("/")){
 						dir = workingDirectory +"/"+dir;
+					}else{
+						dir = rootDirectory +dir;
 					}
 					try{
+						if (!inRoot(dir)) throw new UnauthorizedAccessException();
 						Directory.Delete(dir,false);
 						Send("250 RMD command successful.\n");
 					}catch(Exception){
@@ -139,8 +154,11 @@ namespace network{
 					string sTmp = file;
 					if (!file.StartsWith("/")){
 						file = workingDirectory +"/"+file;
+					}else{
+						file = rootDirectory +file;
 					}
 					try{
+						if (!inRoot(file)) throw new UnauthorizedAccessException();
 						File.Delete(file);
 						Send("250 DELE command successful.\n");
 					}catch(Exception){
@@ -151,8 +169,10 @@ namespace network{
 					string sTmp = file;
 					if (!file.StartsWith("/")){
 						file = workingDirectory +"/"+file;
+					}else{
+						file = rootDirectory +file;
 					}
-					if(File.Exists(file)){
+					if(File.Exists(file) && inRoot(file)){
 						RNFR = file;
 						Send("350 RNFR command successful.\n");
 					}else{
@@ -163,8 +183,11 @@ namespace network{
 					string sTmp = file;
 					if (!file.StartsWith("/")){
 						file = workingDirectory +"/"+file;
+					}else{
+						file = rootDirectory +file;
 					}
 					try{
+						if (!inRoot(file)) throw new UnauthorizedAccessException();
 						File.Move(RNFR,file);
 						Send("250 RNTO command successful.\n");
 					}catch(Exception){
@@ -179,10 +202,16 @@ namespace network{
 					}
 				}else if (rbString.StartsWith("PORT ")){
 					string[] tmStr =rbString.Substring(4).Split(",".ToCharArray());
-					dataConnectIP = tmStr[0].Trim()+"."+tmStr[1].Trim()+"."+tmStr[2].Trim()+"."+tmStr[3].Trim();
+					string ip = tmStr[0].Trim()+"."+tmStr[1].Trim()+"."+tmStr[2].Trim()+"."+tmStr[3].Trim();
 					if (tmStr.Length < 5 || tmStr.Length >6){
 						MessageBox.Show("Error :" + rbString);
 					}
+					if (ip != remoteIP.Address.ToString()){
+						//クライアント以外へはデータ接続しない
+						Send("500 Illegal PORT command.\n");
+						return;
+					}
+					dataConnectIP = ip;
 					dataConnetPort = int.Parse(tmStr[4].Trim())*256+int.Parse(tmStr[5].Trim());
 					Send("200 PORT command successful.\n");
 				}else if (rbString.StartsWith("NLST")){
@@ -223,6 +252,10 @@ namespace network{
 					Send("226 Transfer complete.\n");
 				}else if (rbString.StartsWith("STOR ")){
 					string file = rbString.Substring(5).Trim();
+					if (!inRoot(workingDirectory +"/"+file)){
+						Send("550 "+file+": Access is denied.\n");
+						return;
+					}
 					Send("150 Opening ASCII mode data connection for "+file+".\n");
 					dataConnect = new FtpDataConnect();
 					Console.WriteLine("{0}:{1}で接続します。",dataConnectIP,dataConnetPort);
@@ -240,7 +273,8 @@ namespace network{
 					}
 					dataConnect.ReceiveEndFlag = false;
 					dataConnect.Connect(dataConnectIP,dataConnetPort+"");
-					for(int sec=1000,ctr =0; ctr < sec && dataConnect.ReceiveEndFlag == false; ctr ++){
+					//データ接続が閉じられる（切れる）まで待つ
+					while (dataConnect.ReceiveEndFlag == false && dataConnect.IsConnected()){
 						Thread.Sleep(10);
 					}
 					if (Type == 'A'){
@@ -255,6 +289,7 @@ namespace network{
 					string file = rbString.Substring(5).Trim();
 					string TmpFile = workingDirectory +"/"+file;
 					try{
+						if (!inRoot(TmpFile)) throw new UnauthorizedAccessException();
 						FileStream fs_in = new FileStream(TmpFile,FileMode.Open);
 						StreamReader sr =null;
 						if (Type != 'I'){

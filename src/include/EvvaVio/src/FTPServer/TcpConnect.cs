@@ -14,6 +14,7 @@ namespace network{
 		public IPEndPoint remoteIP;
 		public byte[] buffer = new byte[256];
 		public Encoding enc =  Encoding.GetEncoding("shift-jis");
+		Decoder decoder;	//受信の区切りをまたぐ2バイト文字を持ち越す
 		public StringBuilder recBuffer = new StringBuilder();
 		public TcpServer server;
 		public bool ReceiveEndFlag = true;
@@ -40,7 +41,9 @@ namespace network{
 					byte[] binary=null;
 
 					if (enc != null){
-						client.recBuffer.Append(enc.GetString(client.buffer, 0, readSize));
+						if (client.decoder == null) client.decoder = enc.GetDecoder();
+						char[] chars = new char[enc.GetMaxCharCount(readSize)];
+						client.recBuffer.Append(chars, 0, client.decoder.GetChars(client.buffer, 0, readSize, chars, 0));
 					}else{
 						binary = new byte[readSize];
 						for (int ctr = 0;ctr < binary.Length;ctr ++){

@@ -32,7 +32,8 @@ namespace network{
 		
 		public void acceptCallback1(IAsyncResult ar){
 			TcpServer serverTmp = (TcpServer) ar.AsyncState;
-			Socket handler = serverTmp.listener.EndAccept(ar);
+			Socket handler;
+			try{handler = serverTmp.listener.EndAccept(ar);}catch(ObjectDisposedException){return;}
 					
 
 			IPEndPoint remoteIpEndPoint = (IPEndPoint) handler.RemoteEndPoint;//source
