@@ -63,8 +63,8 @@ namespace FTPAppServer
 			this.Controls.Add(this.textBox1);
 			this.Name = "FrmFTPServer";
 			this.Text = "FTP Server";
-			this.Closing += new System.ComponentModel.CancelEventHandler(this.FrmFTPSaver_Closing);
-			this.Load += new System.EventHandler(this.FrmFTPSaver_Load);
+			this.Closing += new System.ComponentModel.CancelEventHandler(this.FrmFTPServer_Closing);
+			this.Load += new System.EventHandler(this.FrmFTPServer_Load);
 			this.ResumeLayout(false);
 		}
 
@@ -100,7 +100,7 @@ namespace FTPAppServer
        
 
         
-		private void FrmFTPSaver_Load(object sender, System.EventArgs e)
+		private void FrmFTPServer_Load(object sender, System.EventArgs e)
 		{
             frm = this;
             //--------------------------------
@@ -117,7 +117,7 @@ namespace FTPAppServer
                 server = new FtpServer();
                 server.StartListeningLoop(0, 21);   //21（標準FTP　ポート番号）
                 //ウインドウ：タイトル設定
-                this.Text = "簡易FTPサーバー:" + server.localIpEndPont.ToString();
+                this.Text = "簡易FTPサーバー:" + server.localIpEndPoint.ToString();
 
                 //スレッドの実行待ち
                 System.Threading.Thread.Sleep(100);
@@ -136,7 +136,7 @@ namespace FTPAppServer
             }
 		}
 		
-		private void FrmFTPSaver_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+		private void FrmFTPServer_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			try {server.Close();}catch{}
 			try {Application.ExitThread();}catch{}

@@ -26,7 +26,7 @@ namespace network{
 		string rootDirectory;
 		FtpDataConnect dataConnect;
 		string dataConnectIP ;
-		int dataConnetPort;
+		int dataConnectPort;
 		string RNFR;
 		string userName="";
 		string passWord="";
@@ -212,13 +212,13 @@ namespace network{
 						return;
 					}
 					dataConnectIP = ip;
-					dataConnetPort = int.Parse(tmStr[4].Trim())*256+int.Parse(tmStr[5].Trim());
+					dataConnectPort = int.Parse(tmStr[4].Trim())*256+int.Parse(tmStr[5].Trim());
 					Send("200 PORT command successful.\n");
 				}else if (rbString.StartsWith("NLST")){
 					Send("150 Opening ASCII mode data connection for file list.\n");
                     dataConnect = new FtpDataConnect();
-					Console.WriteLine("{0}:{1}で接続します。",dataConnectIP,dataConnetPort);
-					dataConnect.Connect(dataConnectIP,dataConnetPort+"");
+					Console.WriteLine("{0}:{1}で接続します。",dataConnectIP,dataConnectPort);
+					dataConnect.Connect(dataConnectIP,dataConnectPort+"");
 					//---
 					//	「Z:/tool/web/WebTool/WebToolFtp/bin/Debug」		
 					string[] strAry = System.IO.Directory.GetFileSystemEntries(workingDirectory);	//エントリーリスト
@@ -231,8 +231,8 @@ namespace network{
 				}else if (rbString.StartsWith("LIST")){
 					Send("150 Opening ASCII mode data connection for file list.\n");
                     dataConnect = new FtpDataConnect();
-					Console.WriteLine("{0}:{1}で接続します。",dataConnectIP,dataConnetPort);
-					dataConnect.Connect(dataConnectIP,dataConnetPort+"");
+					Console.WriteLine("{0}:{1}で接続します。",dataConnectIP,dataConnectPort);
+					dataConnect.Connect(dataConnectIP,dataConnectPort+"");
 					string[] strAry = System.IO.Directory.GetFileSystemEntries(workingDirectory);	//エントリーリスト
 					foreach (string sTmp in strAry){
 						FileInfo fileInfo = new FileInfo(sTmp);
@@ -258,7 +258,7 @@ namespace network{
 					}
 					Send("150 Opening ASCII mode data connection for "+file+".\n");
 					dataConnect = new FtpDataConnect();
-					Console.WriteLine("{0}:{1}で接続します。",dataConnectIP,dataConnetPort);
+					Console.WriteLine("{0}:{1}で接続します。",dataConnectIP,dataConnectPort);
 					dataConnect.mode = FtpDataConnect.c_mode_STOR;
 					string TmpFile = workingDirectory +"/"+file;
 					dataConnect.fs_out = new FileStream(TmpFile,FileMode.Create);
@@ -272,7 +272,7 @@ namespace network{
 						dataConnect.enc = null;
 					}
 					dataConnect.ReceiveEndFlag = false;
-					dataConnect.Connect(dataConnectIP,dataConnetPort+"");
+					dataConnect.Connect(dataConnectIP,dataConnectPort+"");
 					//データ接続が閉じられる（切れる）まで待つ
 					while (dataConnect.ReceiveEndFlag == false && dataConnect.IsConnected()){
 						Thread.Sleep(10);
@@ -301,9 +301,9 @@ namespace network{
 						}
 						
 						Send("150 Opening ASCII mode data connection for "+file+".\n");
-						Console.WriteLine("{0}:{1}で接続します。",dataConnectIP,dataConnetPort);
+						Console.WriteLine("{0}:{1}で接続します。",dataConnectIP,dataConnectPort);
 						dataConnect = new FtpDataConnect();
-						dataConnect.Connect(dataConnectIP,dataConnetPort+"");
+						dataConnect.Connect(dataConnectIP,dataConnectPort+"");
 						if (sr != null){
 							int iTmp;
 							char cTmp;

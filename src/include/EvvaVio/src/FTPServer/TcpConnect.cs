@@ -21,7 +21,7 @@ namespace network{
         
 		public TcpConnect(){}
 		
-		public void setSoket(Socket socket,TcpServer server){
+		public void setSocket(Socket socket,TcpServer server){
 			this.socket = socket;	
 			remoteIP = (IPEndPoint) socket.RemoteEndPoint;
 

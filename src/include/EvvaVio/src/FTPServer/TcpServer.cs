@@ -12,7 +12,7 @@ namespace network{
 ///Tcp通信のServer側として使用して下さい。
 /// </summary>
 	public class TcpServer{
-		public IPEndPoint localIpEndPont;
+		public IPEndPoint localIpEndPoint;
 		public Socket listener;
 		public Thread listenThread;
 		public bool loopFlag;
@@ -44,7 +44,7 @@ namespace network{
 			allDone.Set();
 			TcpConnect tcpConnect; 
 			tcpConnect = CreateTcpConnect();
-			tcpConnect.setSoket(handler,this);
+			tcpConnect.setSocket(handler,this);
 			clientArray.Add(tcpConnect);
 			ConnectResponse(tcpConnect);			
 			Console.WriteLine("が接続しました");
@@ -65,20 +65,20 @@ namespace network{
 			allDone.Set();			
 			TcpConnect tcpConnect; 
 			tcpConnect = CreateTcpConnect();
-			tcpConnect.setSoket(handler,this);
+			tcpConnect.setSocket(handler,this);
 			clientArray.Add(tcpConnect);
 			ConnectResponse(tcpConnect);			
 			Console.WriteLine("が接続しました"); 
 		}
 		
 		public void StartListening(int idx,int portNo){
-			localIpEndPont = new IPEndPoint(ipHostInfo.AddressList[idx], portNo);
+			localIpEndPoint = new IPEndPoint(ipHostInfo.AddressList[idx], portNo);
 			Console.WriteLine("Local address and port : {0}", 
-				localIpEndPont.ToString());
-			listener = new Socket(localIpEndPont.Address.AddressFamily, 
+				localIpEndPoint.ToString());
+			listener = new Socket(localIpEndPoint.Address.AddressFamily, 
 				SocketType.Stream, ProtocolType.Tcp);
 			
-			listener.Bind(localIpEndPont);
+			listener.Bind(localIpEndPoint);
 			listener.Listen(10);	
 			allDone.Reset();
 			Console.WriteLine("Waiting for a connection...");
@@ -98,10 +98,10 @@ namespace network{
 		}
 		
 		public void StartListeningLoop(int idx,int portNo){
-			localIpEndPont = new IPEndPoint(ipHostInfo.AddressList[idx], portNo);
+			localIpEndPoint = new IPEndPoint(ipHostInfo.AddressList[idx], portNo);
 			Console.WriteLine("Local address and port : {0}", 
-				localIpEndPont.ToString());
-			listener = new Socket(localIpEndPont.Address.AddressFamily, 
+				localIpEndPoint.ToString());
+			listener = new Socket(localIpEndPoint.Address.AddressFamily, 
 				SocketType.Stream, ProtocolType.Tcp);
 			
 			ThreadStart myThreadStart = new ThreadStart(ListeningLoop);
@@ -113,7 +113,7 @@ namespace network{
 
 		public void ListeningLoop(){
 			try{
-				listener.Bind(localIpEndPont);
+				listener.Bind(localIpEndPoint);
 				listener.Listen(10);
 				loopFlag = true;
 				while (loopFlag){
