@@ -27,7 +27,7 @@ namespace network{
 
 			this.server = server;
 
-			socket.BeginReceive(buffer, 0, buffer.Length, 0, 
+			socket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, 
 				new AsyncCallback(ReceiveCallback), this);			
 		}	
 		//受信したときに呼ばれる。
@@ -57,7 +57,7 @@ namespace network{
 					}else{
 						client.BinaryReceive(binary);
 					}
-					client.socket.BeginReceive(client.buffer, 0, client.buffer.Length, 0, 
+					client.socket.BeginReceive(client.buffer, 0, client.buffer.Length, SocketFlags.None, 
 						new AsyncCallback(ReceiveCallback), client);
 				}else{
 					client.ReceiveEndFlag = true;
@@ -79,7 +79,7 @@ namespace network{
 
 				client.ReceiveEndFlag =false;
 				//Receive待ち
-				client.socket.BeginReceive(client.buffer, 0, client.buffer.Length, 0, 
+				client.socket.BeginReceive(client.buffer, 0, client.buffer.Length, SocketFlags.None, 
 					new AsyncCallback(client.ReceiveCallback), client);			
 
 				//接続終了
@@ -122,7 +122,7 @@ namespace network{
 			int sendSize =binary.Length;
 			int sendPos = 0;
 			while (sendSize > 0){
-				int tmp =socket.Send(binary,sendPos,sendSize,0);
+				int tmp =socket.Send(binary,sendPos,sendSize,SocketFlags.None);
 				sendPos += tmp;
 				sendSize -= tmp;
 			}
