@@ -252,7 +252,8 @@ namespace network{
 					Send("226 Transfer complete.\n");
 				}else if (rbString.StartsWith("STOR ")){
 					string file = rbString.Substring(5).Trim();
-					if (!inRoot(workingDirectory +"/"+file)){
+					string TmpFile = workingDirectory +"/"+file;
+					if (!inRoot(TmpFile)){
 						Send("550 "+file+": Access is denied.\n");
 						return;
 					}
@@ -260,7 +261,6 @@ namespace network{
 					dataConnect = new FtpDataConnect();
 					Console.WriteLine("{0}:{1}で接続します。",dataConnectIP,dataConnectPort);
 					dataConnect.mode = FtpDataConnect.c_mode_STOR;
-					string TmpFile = workingDirectory +"/"+file;
 					dataConnect.fs_out = new FileStream(TmpFile,FileMode.Create);
 					if (Type == 'A'){
 						if (enc == null){
